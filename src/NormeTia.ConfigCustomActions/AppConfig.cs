@@ -49,7 +49,7 @@ namespace ConfigCustomActions
 
     public void SetOption(string product, string optName, string optVal)
     {
-      var node = Instance.Xml.SelectSingleNode(string.Format(UserOptionPath, product, optName));
+      var node = Xml.SelectSingleNode(string.Format(UserOptionPath, product, optName));
       node.InnerText = optVal;
     }
 

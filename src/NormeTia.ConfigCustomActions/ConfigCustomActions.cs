@@ -71,7 +71,7 @@ namespace ConfigCustomActions
           var softphoneSubKey = avayaKey.OpenSubKey("Softphones");
           if (softphoneSubKey != null)
           {
-            var valueList = softphoneSubKey.GetValueNames().ToList<string>();
+            var valueList = softphoneSubKey.GetValueNames().ToList();
             if (valueList.Any())
             {
               AvayaSoftphones.Clear();
@@ -159,7 +159,7 @@ namespace ConfigCustomActions
     {
       try
       {
-        var software_key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NORMETIA Corporation", true);
+        var software_key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NORMETIA Corporation", true);
         if (software_key != null)
         {
           var normetia_key = software_key.OpenSubKey(@"NormeTia Connect Avaya");
